@@ -116,7 +116,7 @@ namespace JPGs_to_AVI_2
 
             if (completed)
             {
-                Process.Start(_sourceFolder.Parent.FullName);
+                Process.Start("explorer.exe", "\"" + _sourceFolder.Parent.FullName + "\"");
                 if (!_automated)
                     MessageBox.Show("Finished in " + DateTime.Now.Subtract(startTime));
             }

@@ -1,0 +1,81 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Threading.Tasks;
+using JPGs_to_AVI_2;
+using Xunit;
+
+public class ConversionTests
+{
+    static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+    static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs"));
+
+    // Runs a program to its end: exit code, stdout's bytes, stderr's text.
+    static (int Code, byte[] Output, string Error) Run(string file, string arguments)
+    {
+        var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+        using (var process = Process.Start(info))
+        {
+            var error = process.StandardError.ReadToEndAsync();
+            var output = new MemoryStream();
+            process.StandardOutput.BaseStream.CopyTo(output);
+            Assert.True(process.WaitForExit(60000));
+            return (process.ExitCode, output.ToArray(), error.Result);
+        }
+    }
+
+    static DirectoryInfo MakeJpgs(params Color[] colours)
+    {
+        var source = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "jpgs"));
+        for (var i = 0; i < colours.Length; ++i)
+            using (var image = new Bitmap(42, 30))
+            {
+                using (var g = Graphics.FromImage(image))
+                {
+                    g.Clear(colours[i]);
+                    g.FillRectangle(Brushes.Black, 0, 15, 42, 15);
+                }
+                image.Save(Path.Combine(source.FullName, i + ".jpg"), ImageFormat.Jpeg);
+            }
+        return source;
+    }
+
+    [Fact]
+    public void ConvertsEveryNthImageIntoUprightFramesAndOpensTheParentFolder()
+    {
+        var source = MakeJpgs(Color.Red, Color.Lime, Color.Blue, Color.Yellow, Color.Magenta);
+        var avi = Path.Combine(source.Parent.FullName, "out.avi");
+
+        var run = Run("mono", Path.Combine(Bin, "JPGs_to_AVI_2.exe") + " " + source.FullName + " " + avi + " 3 2 10 true");
+
+        Assert.Equal(0, run.Code);
+        Assert.Contains("explorer: " + source.Parent.FullName, run.Error);
+        var probe = Run("ffprobe", "-v error -count_frames -show_entries stream=width,height,r_frame_rate,nb_read_frames -of csv=p=0 " + avi);
+        Assert.Equal("42,30,10/1,9", System.Text.Encoding.ASCII.GetString(probe.Output).Trim());
+        // Decoded as top-down RGB: the top half holds the image's colour, the bottom half black.
+        var rgb = Run("ffmpeg", "-v error -i " + avi + " -f rawvideo -pix_fmt rgb24 -").Output;
+        foreach (var (frame, colour) in new[] { (0, Color.Red), (3, Color.Blue) })
+        {
+            AssertPixel(rgb, frame, 5, colour);
+            AssertPixel(rgb, frame, 25, Color.Black);
+        }
+    }
+
+    static void AssertPixel(byte[] rgb, int frame, int y, Color expected)
+    {
+        var at = ((frame * 30 + y) * 42 + 21) * 3;
+        Assert.True(Math.Abs(rgb[at] - expected.R) + Math.Abs(rgb[at + 1] - expected.G) + Math.Abs(rgb[at + 2] - expected.B) < 60,
+            $"frame {frame} row {y}: {rgb[at]},{rgb[at + 1]},{rgb[at + 2]} is not {expected}");
+    }
+
+    [Fact]
+    public void OpenIntoMissingFolderThrowsAviExceptionAndCloseThenDoesNothing()
+    {
+        var writer = new AviWriter();
+        Assert.Throws<AviWriter.AviException>(() => writer.Open(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "x.avi"), 10, 8, 8));
+        writer.Close();
+    }
+}
