@@ -134,6 +134,8 @@ namespace JPGs_to_AVI_2
 
             if (MessageBox.Show("Are you sure you want to quit?", "Confirm", MessageBoxButtons.OKCancel) == DialogResult.OK)
                 _quitting = true;
+            else
+                e.Cancel = true;
         }
 #endregion
 

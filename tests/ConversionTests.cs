@@ -3,13 +3,15 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Threading.Tasks;
+using System.Text;
+using System.Threading;
 using JPGs_to_AVI_2;
 using Xunit;
 
 public class ConversionTests
 {
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+    static readonly string Exe = Path.Combine(Bin, "JPGs_to_AVI_2.exe");
     static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs"));
 
     // Runs a program to its end: exit code, stdout's bytes, stderr's text.
@@ -24,6 +26,18 @@ public class ConversionTests
             process.StandardOutput.BaseStream.CopyTo(output);
             Assert.True(process.WaitForExit(60000));
             return (process.ExitCode, output.ToArray(), error.Result);
+        }
+    }
+
+    static string Windows() => Encoding.UTF8.GetString(Run("wmctrl", "-l").Output);
+
+    static void Until(Func<bool> condition)
+    {
+        var end = DateTime.Now.AddSeconds(30);
+        while (!condition())
+        {
+            Assert.True(DateTime.Now < end, "timed out");
+            Thread.Sleep(100);
         }
     }
 
@@ -49,12 +63,12 @@ public class ConversionTests
         var source = MakeJpgs(Color.Red, Color.Lime, Color.Blue, Color.Yellow, Color.Magenta);
         var avi = Path.Combine(source.Parent.FullName, "out.avi");
 
-        var run = Run("mono", Path.Combine(Bin, "JPGs_to_AVI_2.exe") + " " + source.FullName + " " + avi + " 3 2 10 true");
+        var run = Run("mono", Exe + " " + source.FullName + " " + avi + " 3 2 10 true");
 
         Assert.Equal(0, run.Code);
         Assert.Contains("explorer: " + source.Parent.FullName, run.Error);
         var probe = Run("ffprobe", "-v error -count_frames -show_entries stream=width,height,r_frame_rate,nb_read_frames -of csv=p=0 " + avi);
-        Assert.Equal("42,30,10/1,9", System.Text.Encoding.ASCII.GetString(probe.Output).Trim());
+        Assert.Equal("42,30,10/1,9", Encoding.ASCII.GetString(probe.Output).Trim());
         // Decoded as top-down RGB: the top half holds the image's colour, the bottom half black.
         var rgb = Run("ffmpeg", "-v error -i " + avi + " -f rawvideo -pix_fmt rgb24 -").Output;
         foreach (var (frame, colour) in new[] { (0, Color.Red), (3, Color.Blue) })
@@ -77,5 +91,36 @@ public class ConversionTests
         var writer = new AviWriter();
         Assert.Throws<AviWriter.AviException>(() => writer.Open(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "x.avi"), 10, 8, 8));
         writer.Close();
+    }
+
+    [Fact]
+    public void ClosingAsksFirstAndCancelKeepsConvertingWhileOkStopsAndDeletesTheOutput()
+    {
+        var source = MakeJpgs(Color.Red, Color.Blue);
+        var avi = Path.Combine(source.Parent.FullName, "out.avi");
+        using (var app = Process.Start(new ProcessStartInfo("mono", Exe + " " + source.FullName + " " + avi + " 100000000 1 10 true") { UseShellExecute = false }))
+            try
+            {
+                Until(() => File.Exists(avi) && Windows().Contains("Conversion"));
+                Run("wmctrl", "-c Conversion");
+                Until(() => Windows().Contains("Confirm"));
+                Run("xdotool", "key Escape");
+                Until(() => !Windows().Contains("Confirm"));
+                Assert.Contains("Conversion", Windows());
+                var length = new FileInfo(avi).Length;
+                Until(() => new FileInfo(avi).Length > length);
+
+                Run("wmctrl", "-c Conversion");
+                Until(() => Windows().Contains("Confirm"));
+                Run("xdotool", "key Return");
+                Assert.True(app.WaitForExit(30000));
+                Assert.Equal(0, app.ExitCode);
+                Assert.False(File.Exists(avi));
+            }
+            finally
+            {
+                if (!app.HasExited)
+                    app.Kill();
+            }
     }
 }
