@@ -42,7 +42,6 @@ namespace JPGs_to_AVI_2
 
             _bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
             _frameSize = (width * 3 + 3) / 4 * 4 * height;
-            _frameCount = 0;
             var rate = (int) frameRate;
 
             Write(FourCC("RIFF"), 0, FourCC("AVI "), FourCC("LIST"), 192, FourCC("hdrl"),
