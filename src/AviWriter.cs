@@ -18,6 +18,7 @@ namespace JPGs_to_AVI_2
         private BinaryWriter _writer;
         private Bitmap _bitmap;
         private int _frameSize;
+        private byte[] _frame;
         private int _frameCount;
 #endregion
 
@@ -42,6 +43,7 @@ namespace JPGs_to_AVI_2
 
             _bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
             _frameSize = (width * 3 + 3) / 4 * 4 * height;
+            _frame = new byte[_frameSize];
             var rate = (int) frameRate;
 
             Write(FourCC("RIFF"), 0, FourCC("AVI "), FourCC("LIST"), 192, FourCC("hdrl"),
@@ -56,12 +58,11 @@ namespace JPGs_to_AVI_2
         public void AddFrame()
         {
             var data = _bitmap.LockBits(new Rectangle(0, 0, _bitmap.Width, _bitmap.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-            var bytes = new byte[_frameSize];
-            Marshal.Copy(data.Scan0, bytes, 0, _frameSize);
+            Marshal.Copy(data.Scan0, _frame, 0, _frameSize);
             _bitmap.UnlockBits(data);
 
             Write(FourCC("00db"), _frameSize);
-            _writer.Write(bytes);
+            _writer.Write(_frame);
             ++_frameCount;
         }
 
