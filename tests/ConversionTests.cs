@@ -105,8 +105,8 @@ public class ConversionTests
                 Run("wmctrl", "-c Conversion");
                 Until(() => Windows().Contains("Confirm"));
                 Run("xdotool", "key Escape");
-                Until(() => !Windows().Contains("Confirm"));
-                Assert.Contains("Conversion", Windows());
+                // wmctrl can list nothing while the box goes, so one listing must show Conversion alone.
+                Until(() => Windows() is var windows && windows.Contains("Conversion") && !windows.Contains("Confirm"));
                 var length = new FileInfo(avi).Length;
                 Until(() => new FileInfo(avi).Length > length);
 
