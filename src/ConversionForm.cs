@@ -62,6 +62,7 @@ namespace JPGs_to_AVI_2
                 // to it.
                 var image = Image.FromFile(files[0].FullName);
                 var output = writer.Open(_outputFile.FullName, _framerate, image.Width, image.Height);
+                image.Dispose();
                 var g = Graphics.FromImage(output);
 
                 var n = 0;
@@ -74,6 +75,7 @@ namespace JPGs_to_AVI_2
                         // Rotating 180° and then mirroring horizontally is a vertical flip.
                         image.RotateFlip(RotateFlipType.Rotate180FlipX);
                         g.DrawImage(image, 0, 0, output.Width, output.Height);
+                        image.Dispose();
 
                         for (var i = 0; i < _framesPerImage; ++i)
                         {
@@ -102,6 +104,7 @@ namespace JPGs_to_AVI_2
                     if (_quitting)
                         break;
                 }
+                g.Dispose();
 
                 if (!_quitting)
                     completed = true;

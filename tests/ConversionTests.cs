@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using JPGs_to_AVI_2;
@@ -76,6 +77,25 @@ public class ConversionTests
             AssertPixel(rgb, frame, 5, colour);
             AssertPixel(rgb, frame, 25, Color.Black);
         }
+    }
+
+    [Fact]
+    public void ReleasesEachImageOnceDrawn()
+    {
+        // The first file sets a small frame; each of the twenty large ones after it would hold
+        // 16 MB if it were kept.
+        var source = MakeJpgs(Color.Red);
+        var large = Path.Combine(source.FullName, "1.jpg");
+        using (var image = new Bitmap(2000, 2000))
+            image.Save(large, ImageFormat.Jpeg);
+        for (var i = 2; i <= 20; ++i)
+            File.Copy(large, Path.Combine(source.FullName, i + ".jpg"));
+
+        var run = Run("/usr/bin/time", "-f %M mono " + Exe + " " + source.FullName + " " + Path.Combine(source.Parent.FullName, "out.avi") + " 1 1 10 true");
+
+        Assert.Equal(0, run.Code);
+        var peakKb = int.Parse(run.Error.Trim().Split('\n').Last());
+        Assert.True(peakKb < 250000, "peak " + peakKb + " KB");
     }
 
     static void AssertPixel(byte[] rgb, int frame, int y, Color expected)
