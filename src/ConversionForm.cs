@@ -109,12 +109,12 @@ namespace JPGs_to_AVI_2
                 if (!_quitting)
                     completed = true;
             }
-            catch (AviWriter.AviException ex)
+            catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString());
             }
 
-            // Close runs after both success and an AviException, before any delete.
+            // Close runs after both success and an exception, before any delete.
             writer.Close();
 
             if (completed)

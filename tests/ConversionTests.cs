@@ -98,6 +98,23 @@ public class ConversionTests
         Assert.True(peakKb < 250000, "peak " + peakKb + " KB");
     }
 
+    [Fact]
+    public void EmptyFolderShowsTheErrorAndEndsWithoutOutput()
+    {
+        var source = MakeJpgs();
+        var avi = Path.Combine(source.Parent.FullName, "out.avi");
+        using (var app = Process.Start(new ProcessStartInfo("mono", Exe + " " + source.FullName + " " + avi + " 3 2 10 true") { UseShellExecute = false }))
+        {
+            // The error box has no title: it lists as a second window beside Conversion.
+            Until(() => app.HasExited || Windows().Trim().Split('\n').Length == 2);
+            Assert.False(app.HasExited, "crashed");
+            Run("xdotool", "key Return");
+            Assert.True(app.WaitForExit(30000));
+            Assert.Equal(0, app.ExitCode);
+            Assert.False(File.Exists(avi));
+        }
+    }
+
     static void AssertPixel(byte[] rgb, int frame, int y, Color expected)
     {
         var at = ((frame * 30 + y) * 42 + 21) * 3;
