@@ -83,13 +83,12 @@ namespace JPGs_to_AVI_2
                             progressBar1.PerformStep();
                             label_elapsed.Text = DateTime.Now.Subtract(startTime).ToString();
 
-                            var now = DateTime.Now;
                             // Average ticks per written frame so far. PerformStep has already run,
                             // so Value is at least 1 here.
-                            var fps = (now.Ticks - startTime.Ticks) / progressBar1.Value;
+                            var ticksPerFrame = (DateTime.Now.Ticks - startTime.Ticks) / progressBar1.Value;
                             // Frames left times ticks per frame: 20 total, 5 done in 10 s gives 15
                             // × 2 s = 30 s.
-                            var remainingTime = (progressBar1.Maximum - progressBar1.Value) * fps;
+                            var remainingTime = (progressBar1.Maximum - progressBar1.Value) * ticksPerFrame;
                             label_remaining.Text = new TimeSpan(remainingTime).ToString();
                             // The loop runs on the UI thread, so this repaints the labels and lets
                             // FormClosing set _quitting.
